@@ -135,7 +135,13 @@ namespace com.garrarel.snowstorm.versioning.unity
 			catch (Exception e)
 			{
 				Log.Error("Caught exception when caching content for '{0}'. Exception = '{1}'.", fileName, e);
+				if (DoesFileExist(localPath)) File.Delete(localPath);
 			}
+		}
+
+		public static void RemoveCachedFile(string fileName, int version)
+		{
+			File.Delete(UrlToCachePath(fileName, version));
 		}
 
 		public static string GetEncryptionKey(string fileName, int version)

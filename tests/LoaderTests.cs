@@ -33,7 +33,7 @@ public class LoaderTests : IDisposable
 
 	private string CachedFile(int version)
 	{
-		return WwwCache.GetCachedUrl("/" + name + ".json", version).Substring("file:///".Length);
+		return WwwCache.GetCachedUrl("file://" + Path.Combine(folder, name + ".json"), version).Substring("file:///".Length);
 	}
 
 	[Fact]
@@ -61,6 +61,13 @@ public class LoaderTests : IDisposable
 		Assert.Equal("{\"web\":true}", Load("file://" + folder, name + ".json", 1));
 		Assert.DoesNotContain("web", Encoding.UTF8.GetString(File.ReadAllBytes(CachedFile(1))));
 
+		string other = Directory.CreateDirectory(Path.Combine(folder, "other")).FullName;
+		File.WriteAllText(Path.Combine(other, name + ".json"), "{\"other\":true}");
+		Assert.Equal("{\"other\":true}", Load("file://" + other, name + ".json", 1));
+
+		File.WriteAllBytes(CachedFile(1), File.ReadAllBytes(CachedFile(1))[..20]);
+		Assert.Equal("{\"web\":true}", Load("file://" + folder, name + ".json", 1));
+
 		File.Delete(source);
 		Assert.Equal("{\"web\":true}", Load("file://" + folder, name + ".json", 1));
 	}
@@ -77,11 +84,18 @@ public class LoaderTests : IDisposable
 	[Fact]
 	public void NewVersionReplacesThePreviousCache()
 	{
-		string fileName = "/" + name + ".json";
+		string fileName = "file://" + Path.Combine(folder, name + ".json");
 		WwwCache.WriteCache(fileName, 1, new byte[] { 1 }, false, false);
 		WwwCache.WriteCache(fileName, 2, new byte[] { 2 }, false, false);
 		Assert.False(WwwCache.HasFileCached(fileName, 1));
 		Assert.True(WwwCache.HasFileCached(fileName, 2));
+
+		WwwCache.WriteCache(fileName, 3, new byte[] { 3 }, false, true);
+		string cached = CachedFile(3);
+		File.Delete(cached);
+		File.CreateSymbolicLink(cached, "/dev/full"); //A full disk.
+		WwwCache.WriteCache(fileName, 3, new byte[] { 3 }, false, true);
+		Assert.False(WwwCache.HasFileCached(fileName, 3));
 		Assert.Throws<InvalidOperationException>(() => WwwCache.GetCachedUrl(fileName, 3));
 	}
 

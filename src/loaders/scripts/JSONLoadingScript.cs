@@ -74,7 +74,7 @@ namespace com.garrarel.snowstorm.versioning.unity.loaders.scripts
 
 		protected virtual IEnumerator WebLoad_Coroutine(string path, int version, Action<string> completionCallback)
 		{
-			string fileName = path.Substring(path.LastIndexOf("/"));
+			string fileName = path;
 			int retryCountPlusOne = 1 + RetryCount;
 			int retryAttemptNum = 1;
 			do
@@ -96,8 +96,19 @@ namespace com.garrarel.snowstorm.versioning.unity.loaders.scripts
 							using (MemoryStream ms = new MemoryStream(www.bytes))
 							{
 								string encryptionKey = WwwCache.GetEncryptionKey(fileName, version);
-								byte[] unencryptedBytes = SecureFile.ReadSecureFile(encryptionKey, ms);
-								string decryptedData = Encoding.UTF8.GetString(unencryptedBytes);
+								string decryptedData;
+								try
+								{
+									byte[] unencryptedBytes = SecureFile.ReadSecureFile(encryptionKey, ms);
+									decryptedData = Encoding.UTF8.GetString(unencryptedBytes);
+								}
+								catch (Exception e)
+								{
+									//A corrupt cached file is removed, and the next attempt loads from the path.
+									Log.Error("Caught exception when reading cached content for '{0}' at version '{1}'. Exception = '{2}'.", fileName, version, e);
+									WwwCache.RemoveCachedFile(fileName, version);
+									continue;
+								}
 								completionCallback(decryptedData);
 							}
 						} 
