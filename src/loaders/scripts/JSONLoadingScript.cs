@@ -74,14 +74,13 @@ namespace com.garrarel.snowstorm.versioning.unity.loaders.scripts
 
 		protected virtual IEnumerator WebLoad_Coroutine(string path, int version, Action<string> completionCallback)
 		{
-			string fileName = path;
 			int retryCountPlusOne = 1 + RetryCount;
 			int retryAttemptNum = 1;
 			do
 			{
-				bool useCachedResource = EnableLocalCaching && WwwCache.HasFileCached(fileName, version);
+				bool useCachedResource = EnableLocalCaching && WwwCache.HasFileCached(path, version);
 				string actualPath = path;
-				if (useCachedResource) actualPath = WwwCache.GetCachedUrl(fileName, version);
+				if (useCachedResource) actualPath = WwwCache.GetCachedUrl(path, version);
 
 				Log.Debug("Loading template '{0}' (attempt {1} of {2}).", actualPath, retryAttemptNum, retryCountPlusOne);
 				using(WWW www = new WWW(Uri.EscapeUriString(actualPath)))
@@ -95,7 +94,7 @@ namespace com.garrarel.snowstorm.versioning.unity.loaders.scripts
 						{
 							using (MemoryStream ms = new MemoryStream(www.bytes))
 							{
-								string encryptionKey = WwwCache.GetEncryptionKey(fileName, version);
+								string encryptionKey = WwwCache.GetEncryptionKey(path, version);
 								string decryptedData;
 								try
 								{
@@ -105,8 +104,8 @@ namespace com.garrarel.snowstorm.versioning.unity.loaders.scripts
 								catch (Exception e)
 								{
 									//A corrupt cached file is removed, and the next attempt loads from the path.
-									Log.Error("Caught exception when reading cached content for '{0}' at version '{1}'. Exception = '{2}'.", fileName, version, e);
-									WwwCache.RemoveCachedFile(fileName, version);
+									Log.Error("Caught exception when reading cached content for '{0}' at version '{1}'. Exception = '{2}'.", path, version, e);
+									WwwCache.RemoveCachedFile(path, version);
 									continue;
 								}
 								completionCallback(decryptedData);
@@ -119,7 +118,7 @@ namespace com.garrarel.snowstorm.versioning.unity.loaders.scripts
 
 						if (EnableLocalCaching && !useCachedResource)
 						{
-							WwwCache.WriteCache(fileName, version, www.bytes, EncryptFiles, false);
+							WwwCache.WriteCache(path, version, www.bytes, EncryptFiles, false);
 						}
 
 						yield break;
