@@ -29,7 +29,7 @@ namespace com.garrarel.snowstorm.versioning.unity.loaders
 			{
 				UnityEngine.Object.Destroy(loadingScript);
 				loadingScript = null;
-			};
+			}
 		}
 
 		protected override void LoadImpl(string path, int version, Action<string> completionCallback)
